@@ -162,6 +162,20 @@ namespace IPCShareMemory.Tests
         }
 
         [Fact]
+        public void ReplyBiggerThanARow()
+        {
+            IPCServerShareMemory ipcServer = OpenServer(Name("bigreply"), 4, 8, new List<string>(), true);
+            IPCShareMemory ipcClient = OpenClient(Name("bigreply"), new List<string>());
+
+            byte[] arybytReply = null;
+            Assert.True(ipcClient.WriteData(Encoding.ASCII.GetBytes("abcdefgh"), ref arybytReply));
+            Assert.Equal("ECHO abcdefgh", ipcClient.FilterBreakChar(arybytReply));
+
+            ipcClient.Dispose();
+            ipcServer.Dispose();
+        }
+
+        [Fact]
         public void NoReplyWithinTimeOut()
         {
             List<string> lstLogs = new List<string>();

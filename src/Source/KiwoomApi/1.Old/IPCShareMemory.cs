@@ -75,6 +75,13 @@ namespace IPCShareMemory
 
         }//private void Log(string ustrALog)
 
+        //put the reply in the segment, then hand it on to the client on a thread of its own
+        public void Start(byte[] arybytAData)
+        {
+            segFShareMemory.SetByteArray(arybytAData, 0);
+            new Thread(new ThreadStart(this.ThreadProc)).Start();
+        }//public void Start(byte[] arybytAData)
+
         private void ThreadProc()
         {
             uint uintAResult = 0x00;
@@ -460,6 +467,10 @@ namespace IPCShareMemory
                 if (intACount > intFRowSize)
                 {
                     segFShareMemory.SetByteArray(fms.ToArray(), intOffset);
+
+                    WaitClientThread thrWait = new WaitClientThread(ustrFSMName + intAIndex.ToString(), intACount);
+                    thrWait.OnLog += new WaitClientThread.OnWaitLogEvent(this.Log);
+                    thrWait.Start(aryubytAData);
                 }
                 else
                 {
