@@ -176,6 +176,22 @@ namespace IPCShareMemory.Tests
         }
 
         [Fact]
+        public void RequestBiggerThanARow()
+        {
+            List<string> lstRows = new List<string>();
+            IPCServerShareMemory ipcServer = OpenServer(Name("bigrequest"), 4, 8, lstRows, true);
+            IPCShareMemory ipcClient = OpenClient(Name("bigrequest"), new List<string>());
+
+            byte[] arybytReply = null;
+            Assert.True(ipcClient.WriteData(Encoding.ASCII.GetBytes("a request of 24 bytes..."), ref arybytReply));
+            Assert.Equal(new[] { "0:a request of 24 bytes..." }, lstRows);
+            Assert.Equal("ECHO a request of 24 bytes...", ipcClient.FilterBreakChar(arybytReply));
+
+            ipcClient.Dispose();
+            ipcServer.Dispose();
+        }
+
+        [Fact]
         public void NoReplyWithinTimeOut()
         {
             List<string> lstLogs = new List<string>();

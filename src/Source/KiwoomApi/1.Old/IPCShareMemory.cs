@@ -278,8 +278,7 @@ namespace IPCShareMemory
 
                         tstruct = (SMChildStruct_RowHeader)IpcSharedData.byteArrayToStructure(arybytAData, tstruct);
 
-                        arybytAData = segFShareMemory.GetByteArray(
-                            intOffset + this.intFSMRowHeaderSize, RowReadLength(tstruct.intDataSize));
+                        arybytAData = ReadRowData(intOffset, intIndex, tstruct.intDataSize);
 
                         if (OnRead != null)
                         {
@@ -300,8 +299,7 @@ namespace IPCShareMemory
 
                         tstruct = (SMChildStruct_RowHeader)IpcSharedData.byteArrayToStructure(arybytAData, tstruct);
 
-                        arybytAData = segFShareMemory.GetByteArray(
-                            intOffset + this.intFSMRowHeaderSize, RowReadLength(tstruct.intDataSize));
+                        arybytAData = ReadRowData(intOffset, intIndex, tstruct.intDataSize);
 
                         if (OnRead != null)
                         {
@@ -318,8 +316,7 @@ namespace IPCShareMemory
 
                         tstruct = (SMChildStruct_RowHeader)IpcSharedData.byteArrayToStructure(arybytAData, tstruct);
 
-                        arybytAData = segFShareMemory.GetByteArray(
-                            intOffset + this.intFSMRowHeaderSize, RowReadLength(tstruct.intDataSize));
+                        arybytAData = ReadRowData(intOffset, intIndex, tstruct.intDataSize);
 
                         if (OnRead != null)
                         {
@@ -350,6 +347,29 @@ namespace IPCShareMemory
             }
             return intAPoint;
         }//private int ReadClientPoint(int intADefault)
+
+        //a request bigger than a row is in the client's extra segment
+        private byte[] ReadRowData(int intAOffset, int intAIndex, int intADataSize)
+        {
+            if (intADataSize > intFRowSize)
+            {
+                Segment segTmp = new Segment(ustrFSMName + intAIndex.ToString() + IpcSharedData.ustrSRQ_EXTRA_NAME,
+                    enumSharedMemoryCreation.Attach, 0, EvtavikNative.FileMap.FILE_MAP_ALL_ACCESS);
+                try
+                {
+                    if (segTmp.IPCHandle != IntPtr.Zero)
+                    {
+                        return segTmp.GetByteArray(0, intADataSize);
+                    }
+                    Log("Extra segment not found : Index=" + intAIndex);
+                }
+                finally
+                {
+                    segTmp.Dispose();
+                }
+            }
+            return segFShareMemory.GetByteArray(intAOffset + this.intFSMRowHeaderSize, RowReadLength(intADataSize));
+        }//private byte[] ReadRowData(int intAOffset, int intAIndex, int intADataSize)
 
         private int RowReadLength(int intADataSize)
         {
