@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Threading;
-using IPCShareMemory;
 using Xunit;
 
 namespace IPCShareMemory.Tests
