@@ -63,7 +63,9 @@ namespace IPCShareMemory.Tests
 
             ipcServer.Dispose();
             WaitFor(() => lstLogs.Contains("7:IPCServerLog=EventThread is terminiated"));
-            Assert.False(new IPCShareMemory().Open(Name("open")));
+            IPCShareMemory ipcClient = new IPCShareMemory();
+            Assert.False(ipcClient.Open(Name("open")));
+            ipcClient.Dispose();
         }
 
         [Fact]
@@ -74,10 +76,12 @@ namespace IPCShareMemory.Tests
             Assert.False(new IPCServerShareMemory().Open(Name("refused"), 4, 0));
 
             Assert.False(new IPCShareMemory().Open(""));
-            Assert.False(new IPCShareMemory().Open(Name("noserver")));
+            IPCShareMemory ipcClient = new IPCShareMemory();
+            Assert.False(ipcClient.Open(Name("noserver")));
+            ipcClient.Dispose();
 
             IPCServerShareMemory ipcServer = OpenServer(Name("twice"), 4, 16, new List<string>(), false);
-            IPCShareMemory ipcClient = OpenClient(Name("twice"), new List<string>());
+            ipcClient = OpenClient(Name("twice"), new List<string>());
             Assert.False(ipcClient.Open(Name("twice")));
             ipcClient.Dispose();
             ipcServer.Dispose();
