@@ -152,8 +152,7 @@ namespace IPCShareMemory.Tests
         [Fact]
         public void RequestAndReplyWithinARow()
         {
-            List<string> lstRows = new List<string>();
-            IPCServerShareMemory ipcServer = OpenServer(Name("reply"), 4, 32, lstRows, true);
+            IPCServerShareMemory ipcServer = OpenServer(Name("reply"), 4, 32, new List<string>(), true);
             IPCShareMemory ipcClient = OpenClient(Name("reply"), new List<string>());
 
             byte[] arybytReply = null;
