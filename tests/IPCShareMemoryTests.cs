@@ -222,6 +222,13 @@ namespace IPCShareMemory.Tests
         {
             IPCShareMemory ipcClient = new IPCShareMemory();
             Assert.Equal("ECHO", ipcClient.FilterBreakChar(new byte[] { 69, 67, 72, 79, 0, 88 }));
+            //text with no zero byte ends with the array; past a large array the memory is not always zero
+            for (int intI = 0; intI < 40; intI++)
+            {
+                byte[] arybytText = new byte[90000 + intI * 7919 % 50000];
+                Array.Fill(arybytText, (byte)65);
+                Assert.Equal(arybytText.Length, ipcClient.FilterBreakChar(arybytText).Length);
+            }//for
 
             MemoryStream mmsData = new MemoryStream();
             TestRow tstruct = new TestRow();

@@ -1155,7 +1155,11 @@ namespace IPCShareMemory
             System.Runtime.InteropServices.GCHandle gHandle = System.Runtime.InteropServices.GCHandle.Alloc(
                 abybytAData, System.Runtime.InteropServices.GCHandleType.Pinned);
 
-            ustrResult = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(gHandle.AddrOfPinnedObject());
+            //with no zero byte, the text ends at the array's end
+            int intZeroIndex = abybytAData == null ? 0 : System.Array.IndexOf(abybytAData, (byte)0);
+            ustrResult = intZeroIndex < 0
+                ? System.Runtime.InteropServices.Marshal.PtrToStringAnsi(gHandle.AddrOfPinnedObject(), abybytAData.Length)
+                : System.Runtime.InteropServices.Marshal.PtrToStringAnsi(gHandle.AddrOfPinnedObject());
             gHandle.Free();
 
             return ustrResult;
