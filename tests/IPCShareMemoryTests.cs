@@ -99,6 +99,8 @@ namespace IPCShareMemory.Tests
                 if (arybytAData[0] == (byte)'b')
                 {
                     mreGate.Wait(5000);
+                    //a reply of 2 bytes from a buffer longer than a row leaves the waiting "c" alone
+                    ipcServer.WriteData(new byte[40], 2, intAIndex);
                 }
             };
             IPCShareMemory ipcClient = OpenClient(Name("ring"), new List<string>());

@@ -78,6 +78,7 @@ namespace IPCShareMemory
         //put the reply in the segment, then hand it on to the client on a thread of its own
         public void Start(byte[] arybytAData)
         {
+            System.Array.Resize(ref arybytAData, intFSMSize);
             segFShareMemory.SetByteArray(arybytAData, 0);
             new Thread(new ThreadStart(this.ThreadProc)).Start();
         }//public void Start(byte[] arybytAData)
@@ -494,7 +495,7 @@ namespace IPCShareMemory
                 }
                 else
                 {
-                    fms.Write(aryubytAData, 0, aryubytAData.Length);
+                    fms.Write(aryubytAData, 0, intACount);
                     segFShareMemory.SetByteArray(fms.ToArray(), intOffset);
 
                     string tstrh = ustrFSMName + intAIndex.ToString() + IpcSharedData.ustrSNOTIFY_EVENT_NAME;
