@@ -1,6 +1,6 @@
 /* Stand-in for kernel32.dll on Linux, built as libkernel32.dll.so beside the
    assemblies that DllImport("kernel32.dll"). It exports only the calls that
-   EvtavikNative declares: named auto-reset events and named file mappings,
+   Kernel32Native declares: named auto-reset events and named file mappings,
    shared between processes through POSIX shared memory, a process-shared
    pthread mutex and condition. A named object lasts while any handle to it,
    in any process, is open: each handle holds a shared flock on the object. */

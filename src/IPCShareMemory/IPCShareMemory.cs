@@ -30,7 +30,7 @@ namespace IPCShareMemory
             //create sharememory
             segFShareMemory = new Segment(ustrFSMName,
                 enumSharedMemoryCreation.Create, intFSMSize,
-                EvtavikNative.FileMap.FILE_MAP_ALL_ACCESS);
+                Kernel32Native.FileMap.FILE_MAP_ALL_ACCESS);
 
             return;
         }//function
@@ -45,14 +45,14 @@ namespace IPCShareMemory
 
             if (inpFNotifyEvent != System.IntPtr.Zero)
             {
-                EvtavikNative.CloseHandle(inpFNotifyEvent);
+                Kernel32Native.CloseHandle(inpFNotifyEvent);
                 inpFNotifyEvent = System.IntPtr.Zero;
             }
 
             if (inpFWaitEvent != System.IntPtr.Zero)
             {
                 //close handle
-                EvtavikNative.CloseHandle(inpFWaitEvent); 
+                Kernel32Native.CloseHandle(inpFWaitEvent); 
                 inpFWaitEvent = System.IntPtr.Zero;
             }
 
@@ -90,14 +90,14 @@ namespace IPCShareMemory
             try
             {
                 //create notify and wait events
-                inpFNotifyEvent = EvtavikNative.CreateEvent(IntPtr.Zero, false, false, ustrFNotifyEvent);
-                inpFWaitEvent = EvtavikNative.CreateEvent(IntPtr.Zero, false, false, ustrFWaitEvent);
+                inpFNotifyEvent = Kernel32Native.CreateEvent(IntPtr.Zero, false, false, ustrFNotifyEvent);
+                inpFWaitEvent = Kernel32Native.CreateEvent(IntPtr.Zero, false, false, ustrFWaitEvent);
 
                 //Notify to RP
-                EvtavikNative.SetEvent(inpFNotifyEvent);
+                Kernel32Native.SetEvent(inpFNotifyEvent);
 
                 //wait RP finish data processing
-                uintAResult = EvtavikNative.WaitForSingleObject(inpFWaitEvent, intFTimeOut);
+                uintAResult = Kernel32Native.WaitForSingleObject(inpFWaitEvent, intFTimeOut);
 
             }
             catch (Exception ex)
@@ -184,7 +184,7 @@ namespace IPCShareMemory
 
             if (inpFServerEvent != System.IntPtr.Zero)
             {
-                EvtavikNative.CloseHandle(inpFServerEvent);
+                Kernel32Native.CloseHandle(inpFServerEvent);
                 inpFServerEvent = System.IntPtr.Zero;
             }
 
@@ -230,7 +230,7 @@ namespace IPCShareMemory
             {
                 try
                 {
-                    uintAResult = EvtavikNative.WaitForSingleObject(inpFServerEvent, intFThreadTimeout);
+                    uintAResult = Kernel32Native.WaitForSingleObject(inpFServerEvent, intFThreadTimeout);
 
                     if (uintAResult == 0) //WAIT_OBJECT_0
                     {
@@ -355,7 +355,7 @@ namespace IPCShareMemory
             if (intADataSize > intFRowSize)
             {
                 Segment segTmp = new Segment(ustrFSMName + intAIndex.ToString() + IpcSharedData.ustrSRQ_EXTRA_NAME,
-                    enumSharedMemoryCreation.Attach, 0, EvtavikNative.FileMap.FILE_MAP_ALL_ACCESS);
+                    enumSharedMemoryCreation.Attach, 0, Kernel32Native.FileMap.FILE_MAP_ALL_ACCESS);
                 try
                 {
                     if (segTmp.IPCHandle != IntPtr.Zero)
@@ -416,7 +416,7 @@ namespace IPCShareMemory
                 //create sharememory
                 segFShareMemory = new Segment(ustrFSMName,
                     enumSharedMemoryCreation.Create, intFSMSize,
-                    EvtavikNative.FileMap.FILE_MAP_ALL_ACCESS);
+                    Kernel32Native.FileMap.FILE_MAP_ALL_ACCESS);
 
                 //Initialize the ShareMemory header
                 // ReInitialize the SMParentHeader,because the sttFSMHeader is just a field variable.
@@ -444,7 +444,7 @@ namespace IPCShareMemory
 
                 //create event
                 inpFServerEvent =
-                    EvtavikNative.CreateEvent(IntPtr.Zero, false, false, ustrFEventName);
+                    Kernel32Native.CreateEvent(IntPtr.Zero, false, false, ustrFEventName);
 
 
                 //create thread
@@ -500,18 +500,18 @@ namespace IPCShareMemory
 
                     string tstrh = ustrFSMName + intAIndex.ToString() + IpcSharedData.ustrSNOTIFY_EVENT_NAME;
 
-                    IntPtr tinp = EvtavikNative.CreateEvent(IntPtr.Zero, false, false, tstrh);
+                    IntPtr tinp = Kernel32Native.CreateEvent(IntPtr.Zero, false, false, tstrh);
 
                     try
                     {
-                        EvtavikNative.SetEvent(tinp);
+                        Kernel32Native.SetEvent(tinp);
 
                     }
                     finally
                     {
                         if (tinp != IntPtr.Zero)
                         {
-                            EvtavikNative.CloseHandle(tinp);
+                            Kernel32Native.CloseHandle(tinp);
                             tinp = IntPtr.Zero;
                         }
                     }
@@ -617,7 +617,7 @@ namespace IPCShareMemory
 
                 if (inpFServerEvent != System.IntPtr.Zero)
                 {
-                    EvtavikNative.CloseHandle(inpFServerEvent);
+                    Kernel32Native.CloseHandle(inpFServerEvent);
                     inpFServerEvent = System.IntPtr.Zero;
                 }
 
@@ -681,7 +681,7 @@ namespace IPCShareMemory
                     return false;
                 }
 
-                //Record the EVTAVIK writer mutex
+                //Record the KGI writer mutex
                 mutFMutex = new System.Threading.Mutex(false, ustrAShareMemoryName + ustrFKGI_WRITER_MUTEX);
 
                 //Record the class info
@@ -696,14 +696,14 @@ namespace IPCShareMemory
                 SMChildStruct_RowHeader tstruct2 = new SMChildStruct_RowHeader();
                 intFSMRowHeaderSize = System.Runtime.InteropServices.Marshal.SizeOf(tstruct2);
 
-                inpFServerEvent = EvtavikNative.CreateEvent(IntPtr.Zero, false, false, ustrFSERVER_EVENT_NAME);
+                inpFServerEvent = Kernel32Native.CreateEvent(IntPtr.Zero, false, false, ustrFSERVER_EVENT_NAME);
 
                 //Mapping sharememory
                 //if the Server is exist,the Mapping is true
                 //Else is false
                 segFShareMemory = new Segment(ustrFSHAREMEMORY_NAME,
                     enumSharedMemoryCreation.Attach, 0,
-                    EvtavikNative.FileMap.FILE_MAP_WRITE);
+                    Kernel32Native.FileMap.FILE_MAP_WRITE);
 
                 // Step1:Local Read the parents's Sharememory to memory
                 //Step2: params InputType is byte[],so we must change to byte[] type.
@@ -758,7 +758,7 @@ namespace IPCShareMemory
                     ref SegAExtraMemory))
                 {
                     //Event Begin
-                    EvtavikNative.SetEvent(inpFServerEvent);
+                    Kernel32Native.SetEvent(inpFServerEvent);
                     return true;
                 }//if
                 else
@@ -793,7 +793,7 @@ namespace IPCShareMemory
                     ref SegAExtraMemory))
                 {
                     //Event Begin
-                    EvtavikNative.SetEvent(inpFServerEvent);
+                    Kernel32Native.SetEvent(inpFServerEvent);
                     return true;
                 }//if
                 else
@@ -839,9 +839,9 @@ namespace IPCShareMemory
                     ref SegAExtraMemory))
                 {
                     //Step2:Wait Event
-                    EvtavikNative.SetEvent(inpFServerEvent);
+                    Kernel32Native.SetEvent(inpFServerEvent);
 
-                    uintAResult = EvtavikNative.WaitForSingleObject(inpAEvent, TimeOut);
+                    uintAResult = Kernel32Native.WaitForSingleObject(inpAEvent, TimeOut);
 
                     if (uintAResult == 0)//WAIT_OBJECT_0
                     {
@@ -862,16 +862,16 @@ namespace IPCShareMemory
                             {
 
                                 ustrEventName = ustrFSHAREMEMORY_NAME + intAFocusIndex.ToString() + IpcSharedData.ustrSWAIT_EVENT_NAME;
-                                inpWaitEvent = EvtavikNative.CreateEvent(IntPtr.Zero, false, false, ustrEventName);
+                                inpWaitEvent = Kernel32Native.CreateEvent(IntPtr.Zero, false, false, ustrEventName);
 
                                 ustrEventName = ustrFSHAREMEMORY_NAME + intAFocusIndex.ToString() + IpcSharedData.ustrSRP_EXTRA_NAME;
 
                                 Segment segTmp = new Segment(ustrEventName,
                                     enumSharedMemoryCreation.Attach,
-                                    0, EvtavikNative.FileMap.FILE_MAP_ALL_ACCESS);
+                                    0, Kernel32Native.FileMap.FILE_MAP_ALL_ACCESS);
                                 try
                                 {
-                                    EvtavikNative.SetEvent(inpWaitEvent);
+                                    Kernel32Native.SetEvent(inpWaitEvent);
 
                                     arybytARtnData = segTmp.GetByteArray(0, tstruct.intDataSize);
                                 }
@@ -886,7 +886,7 @@ namespace IPCShareMemory
                                     //Wait Event Phase 2
                                     if (inpWaitEvent != System.IntPtr.Zero)
                                     {
-                                        EvtavikNative.CloseHandle(inpWaitEvent);
+                                        Kernel32Native.CloseHandle(inpWaitEvent);
                                         inpWaitEvent = System.IntPtr.Zero;
                                     }
 
@@ -929,7 +929,7 @@ namespace IPCShareMemory
 
                 if (inpAEvent != System.IntPtr.Zero)
                 {
-                    EvtavikNative.CloseHandle(inpAEvent);
+                    Kernel32Native.CloseHandle(inpAEvent);
                     inpAEvent = System.IntPtr.Zero;
                 }
                 
@@ -968,7 +968,7 @@ namespace IPCShareMemory
                             {
                                 string tstrh = ustrFSHAREMEMORY_NAME + intAFinishedPoint.ToString() + IpcSharedData.ustrSNOTIFY_EVENT_NAME;
 
-                                inpAEvent = EvtavikNative.CreateEvent(IntPtr.Zero, false, false, tstrh);
+                                inpAEvent = Kernel32Native.CreateEvent(IntPtr.Zero, false, false, tstrh);
                             }
 
                             intAFocusIndex = intAFinishedPoint; //Return the focus index
@@ -1002,7 +1002,7 @@ namespace IPCShareMemory
                                 segAExtraMemory = new Segment(tstrh,
                                     enumSharedMemoryCreation.Create,
                                     arybytAData.Length,
-                                    EvtavikNative.FileMap.FILE_MAP_ALL_ACCESS);
+                                    Kernel32Native.FileMap.FILE_MAP_ALL_ACCESS);
 
                                 segAExtraMemory.SetByteArray(arybytAData, 0);
                             }

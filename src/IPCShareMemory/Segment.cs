@@ -17,12 +17,12 @@ namespace IPCShareMemory
 
         //Create makes or opens the mapping of intASize bytes, Attach opens an existing one
         public Segment(string ustrAName, enumSharedMemoryCreation enmACreation, int intASize,
-            EvtavikNative.FileMap enmAAccess)
+            Kernel32Native.FileMap enmAAccess)
         {
             if (enmACreation == enumSharedMemoryCreation.Create)
             {
-                inpFHandle = EvtavikNative.CreateFileMapping(EvtavikNative.INVALID_HANDLE_VALUE, IntPtr.Zero,
-                    EvtavikNative.PAGE_READWRITE, 0, (uint)intASize, ustrAName);
+                inpFHandle = Kernel32Native.CreateFileMapping(Kernel32Native.INVALID_HANDLE_VALUE, IntPtr.Zero,
+                    Kernel32Native.PAGE_READWRITE, 0, (uint)intASize, ustrAName);
                 if (inpFHandle == System.IntPtr.Zero)
                 {
                     throw new InvalidOperationException("CreateFileMapping(" + ustrAName + ") failed");
@@ -31,12 +31,12 @@ namespace IPCShareMemory
             else
             {
                 //stays IntPtr.Zero when no segment has that name
-                inpFHandle = EvtavikNative.OpenFileMapping(enmAAccess, false, ustrAName);
+                inpFHandle = Kernel32Native.OpenFileMapping(enmAAccess, false, ustrAName);
             }
 
             if (inpFHandle != System.IntPtr.Zero)
             {
-                inpFView = EvtavikNative.MapViewOfFile(inpFHandle, enmAAccess, 0, 0, UIntPtr.Zero);
+                inpFView = Kernel32Native.MapViewOfFile(inpFHandle, enmAAccess, 0, 0, UIntPtr.Zero);
             }
         }//function
 
@@ -64,13 +64,13 @@ namespace IPCShareMemory
         {
             if (inpFView != System.IntPtr.Zero)
             {
-                EvtavikNative.UnmapViewOfFile(inpFView);
+                Kernel32Native.UnmapViewOfFile(inpFView);
                 inpFView = System.IntPtr.Zero;
             }
 
             if (inpFHandle != System.IntPtr.Zero)
             {
-                EvtavikNative.CloseHandle(inpFHandle);
+                Kernel32Native.CloseHandle(inpFHandle);
                 inpFHandle = System.IntPtr.Zero;
             }
         }//function

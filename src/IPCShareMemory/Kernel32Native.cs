@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace IPCShareMemory
 {
     //kernel32 calls for named events and file mappings
-    internal class EvtavikNative
+    internal class Kernel32Native
     {
         public enum FileMap : uint
         {
@@ -41,5 +41,5 @@ namespace IPCShareMemory
 
         [DllImport("kernel32.dll")]
         public static extern bool UnmapViewOfFile(IntPtr inpABaseAddress);
-    }//class EvtavikNative
+    }//class Kernel32Native
 }
