@@ -552,7 +552,7 @@ namespace IPCShareMemory
         private bool bolFMapping = false;
 
         private int intFSMHeaderSize = 0;
-        private int intFServierPoint = 0;
+        private int intFServerPoint = 0;
 
         private int intFSMRowCount = 0;
         private int intFSMRowDataSize = 0;
@@ -718,7 +718,7 @@ namespace IPCShareMemory
                     //Step3:The return value is object,we must change to SMParentStruct_Header
                     //Step4:ary is the source data byte[]
                     tstruct = (SMParentStruct_Header)IpcSharedData.byteArrayToStructure(ary, tstruct);
-                    intFServierPoint = tstruct.intServerPoint;
+                    intFServerPoint = tstruct.intServerPoint;
                     intFSMRowCount = tstruct.intRowCount;//sering data, how much records
                     intFSMRowDataSize = tstruct.intRowSize;//per record size
                     intFSMRowSize = intFSMRowDataSize + intFSMRowHeaderSize;//RowSize + RowHeaderSize
@@ -751,11 +751,11 @@ namespace IPCShareMemory
             {
                 int intAFocusIndex = -1; //client rowheader's index
                 IntPtr inpAEvent = IntPtr.Zero; //used for create wait event
-                Segment SegAExtraMemory = null;
+                Segment segAExtraMemory = null;
 
                 if (WriteSharedMem(arybytAData, false,
                     ref intAFocusIndex, ref inpAEvent,
-                    ref SegAExtraMemory))
+                    ref segAExtraMemory))
                 {
                     //Event Begin
                     Kernel32Native.SetEvent(inpFServerEvent);
@@ -786,11 +786,11 @@ namespace IPCShareMemory
             {
                 int intAFocusIndex = -1; //client rowheader's index
                 IntPtr inpAEvent = IntPtr.Zero; //used for create wait event
-                Segment SegAExtraMemory = null;
+                Segment segAExtraMemory = null;
 
                 if (WriteSharedMem(arybytAData, true,
                     ref intAFocusIndex, ref inpAEvent,
-                    ref SegAExtraMemory))
+                    ref segAExtraMemory))
                 {
                     //Event Begin
                     Kernel32Native.SetEvent(inpFServerEvent);
@@ -822,7 +822,7 @@ namespace IPCShareMemory
             int intAFocusIndex = 0; //client rowheader's index
             IntPtr inpAEvent = IntPtr.Zero; //used for create wait event
             IntPtr inpWaitEvent = IntPtr.Zero; 
-            Segment SegAExtraMemory = null;
+            Segment segAExtraMemory = null;
 
             //server's rowdatasize is not equal to client's rowdatasstructsize
             if (CheckStatus(intFSMRowDataSize) == false)
@@ -836,7 +836,7 @@ namespace IPCShareMemory
                 //Step1: write sharemenory
                 if (WriteSharedMem(arybytAData, true,
                     ref intAFocusIndex, ref inpAEvent,
-                    ref SegAExtraMemory))
+                    ref segAExtraMemory))
                 {
                     //Step2:Wait Event
                     Kernel32Native.SetEvent(inpFServerEvent);
@@ -921,10 +921,10 @@ namespace IPCShareMemory
             }
             finally
             {
-                if (SegAExtraMemory != null)
+                if (segAExtraMemory != null)
                 {
-                    SegAExtraMemory.Dispose();
-                    SegAExtraMemory = null;
+                    segAExtraMemory.Dispose();
+                    segAExtraMemory = null;
                 }
 
                 if (inpAEvent != System.IntPtr.Zero)
@@ -1148,23 +1148,23 @@ namespace IPCShareMemory
             return;
         }//public void StructureToMemory(ref System.IO.MemoryStream mmsAOutData, object objAStruct)
         
-        public string FilterBreakChar(byte[] abybytAData)
+        public string FilterBreakChar(byte[] arybytAData)
         {
             string ustrResult = "";
 
             //Pin the managed byte array in memory. Native code uses the data
             System.Runtime.InteropServices.GCHandle gHandle = System.Runtime.InteropServices.GCHandle.Alloc(
-                abybytAData, System.Runtime.InteropServices.GCHandleType.Pinned);
+                arybytAData, System.Runtime.InteropServices.GCHandleType.Pinned);
 
             //with no zero byte, the text ends at the array's end
-            int intZeroIndex = abybytAData == null ? 0 : System.Array.IndexOf(abybytAData, (byte)0);
+            int intZeroIndex = arybytAData == null ? 0 : System.Array.IndexOf(arybytAData, (byte)0);
             ustrResult = intZeroIndex < 0
-                ? System.Runtime.InteropServices.Marshal.PtrToStringAnsi(gHandle.AddrOfPinnedObject(), abybytAData.Length)
+                ? System.Runtime.InteropServices.Marshal.PtrToStringAnsi(gHandle.AddrOfPinnedObject(), arybytAData.Length)
                 : System.Runtime.InteropServices.Marshal.PtrToStringAnsi(gHandle.AddrOfPinnedObject());
             gHandle.Free();
 
             return ustrResult;
-        }//public string FilterBreakChar(byte[] abybytAData)
+        }//public string FilterBreakChar(byte[] arybytAData)
 
 
 

@@ -10,16 +10,16 @@ namespace IPCShareMemory
         public static string ustrSRP_EXTRA_NAME = "KGIEXTRANAME";
 
         //----------------------------
-        // byteArrayToStructure(byte[] abybytAData, object objAStruct)
+        // byteArrayToStructure(byte[] arybytAData, object objAStruct)
         // Convert the bytes array to Struct
         //----------------------------
-        public static object byteArrayToStructure(byte[] abybytAData, object objAStruct)
+        public static object byteArrayToStructure(byte[] arybytAData, object objAStruct)
         {
             object objAResult = null;
 
             //Pin the managed byte array in memory. Native code uses the data
             System.Runtime.InteropServices.GCHandle gHandle = System.Runtime.InteropServices.GCHandle.Alloc(
-                abybytAData, System.Runtime.InteropServices.GCHandleType.Pinned);
+                arybytAData, System.Runtime.InteropServices.GCHandleType.Pinned);
 
             //Marshall the pinned bytes into the structure
             objAResult = System.Runtime.InteropServices.Marshal.PtrToStructure(
