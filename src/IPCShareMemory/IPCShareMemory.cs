@@ -479,7 +479,7 @@ namespace IPCShareMemory
                 fms = new System.IO.MemoryStream();
                 SMChildStruct_RowHeader tstruct = new SMChildStruct_RowHeader();
 
-                tstruct.bytFlag = System.Convert.ToByte(1);
+                tstruct.bytFlag = 1;
                 tstruct.intDataSize = intACount;
 
                 //Write datatable header 1 Byte
@@ -856,7 +856,7 @@ namespace IPCShareMemory
                         byte[] ary = segFShareMemory.GetByteArray(intOffset, this.intFSMRowHeaderSize);
                         tstruct = (SMChildStruct_RowHeader)IpcSharedData.byteArrayToStructure(ary, tstruct);
 
-                        if (tstruct.bytFlag.ToString() == "1")
+                        if (tstruct.bytFlag == 1)
                         {
                             if (tstruct.intDataSize > intFSMRowDataSize)
                             {
@@ -991,7 +991,7 @@ namespace IPCShareMemory
                             tstruct3 = (SMChildStruct_RowHeader)IpcSharedData.MemoryToStructure(ref mmsh, tstruct3);
                             
 
-                            tstruct3.bytFlag = System.Convert.ToByte(0);
+                            tstruct3.bytFlag = 0;
                             tstruct3.intDataSize = arybytAData.Length;
                             this.StructureToMemory(ref fms, tstruct3);
 
@@ -1071,7 +1071,7 @@ namespace IPCShareMemory
                     mmsh = new System.IO.MemoryStream(intFSMRowHeaderSize);
                     tstruct3 = (SMChildStruct_RowHeader)IpcSharedData.MemoryToStructure(ref mmsh, tstruct3);
 
-                    tstruct3.bytFlag = System.Convert.ToByte(0);
+                    tstruct3.bytFlag = 0;
                     tstruct3.intDataSize = arybytAData.Length;
                     this.StructureToMemory(ref fms, tstruct3);
 
